@@ -20,8 +20,8 @@ internal static class PipeClient
         {
             using var client = new NamedPipeClientStream(".", "SybeLio.BleAgent.Status.v1", PipeDirection.InOut, PipeOptions.Asynchronous);
             await client.ConnectAsync(2000, ct);
-            using var writer = new StreamWriter(client, System.Text.Encoding.UTF8, leaveOpen: true) { AutoFlush = true };
-            using var reader = new StreamReader(client, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true, leaveOpen: true);
+            using var writer = new StreamWriter(client, System.Text.Encoding.UTF8, 1024, leaveOpen: true) { AutoFlush = true };
+            using var reader = new StreamReader(client, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true, 1024, leaveOpen: true);
             await writer.WriteLineAsync(JsonSerializer.Serialize(request));
             var line = await reader.ReadLineAsync(ct);
             return string.IsNullOrWhiteSpace(line) ? null : JsonSerializer.Deserialize<PipeResponse>(line);

@@ -3,6 +3,7 @@ using SybeLio.Core.Configuration;
 using SybeLio.Core.Ipc;
 using SybeLio.Core.Models;
 using SybeLio.Service.Ble;
+using SybeLio.Service.Security;
 
 namespace SybeLio.Tray;
 
@@ -656,7 +657,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     {
         try
         {
-            var store = new ConfigStore(ConfigStore.DefaultConfigPath, new LocalMachineDpapiProtector());
+            var store = new ConfigStore(ConfigStore.DefaultConfigPath, new DpapiSecretProtector());
             var config = store.Load();
             using var dialog = new SetupDialog(config);
             if (dialog.ShowDialog() != DialogResult.OK)

@@ -101,7 +101,7 @@ public sealed class WinRtBleScanner : IDisposable
         $"conn={ConnectedAepCount},err={Interlocked.Read(ref _advHandlerErrors)},mode={_scanModeIndex},extOn={_extendedActive},caps={_adapterCaps}"
         + (string.IsNullOrEmpty(_lastDiagnosticError) ? "" : ",lastErr=" + _lastDiagnosticError);
 
-    public async Task EnsureStartedAsync(CancellationToken ct)
+    public async Task EnsureStartedAsync(CancellationToken ct = default)
     {
         try
         {

@@ -976,7 +976,7 @@ public sealed class BlePollingWorker : BackgroundService
 
             switch (result.Outcome)
             {
-                case Core.Network.UploadOutcome.Success:
+                case Core.Network.UploadOutcome.Succeeded:
                     _queue.MarkDelivered(record.Id);
                     _lastUploadAt = DateTimeOffset.UtcNow;
                     _lastError = null;
