@@ -92,7 +92,8 @@ public sealed class WinRtBleScannerTests : IDisposable
             "    \"System.Devices.Aep.IsPaired\": true } } ] }");
 
         await _scanner.EnsureStartedAsync();
-        await WaitUntil(() => _scanner.AepEventsReceived == 1 && _scanner.ClassicEventsReceived == 1);
+        // The Added event of the connected endpoint emits it once; the snapshot is then the only source.
+        await WaitUntil(() => _scanner.AepEventsReceived == 1 && _scanner.ClassicEventsReceived == 1 && !_packets.IsEmpty);
         while (_packets.TryDequeue(out _)) { }
 
         _scanner.EmitLiveAepSnapshot();
