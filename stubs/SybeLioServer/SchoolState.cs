@@ -44,6 +44,7 @@ public sealed class SchoolState
 {
     private readonly object _gate = new();
     private readonly Dictionary<string, HostRecord> _hostsByToken = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, HostRemoteConfigDto> _adminHostConfigs = new(StringComparer.Ordinal);
     private readonly List<ReceivedBatch> _batches = new();
     private readonly List<Received<HostLogsBatchDto>> _logs = new();
     private readonly List<Received<HostDiagnosticBundleUploadDto>> _bundles = new();
@@ -90,14 +91,13 @@ public sealed class SchoolState
         lock (_gate)
         {
             _batches.Add(new ReceivedBatch(Now(), host.HostId, eventId, batch));
-            // Re-read so a host config an admin changed since the token lookup is the one sent.
-            var current = _hostsByToken[host.Token];
             return new IngestResponseDto
             {
                 Accepted = true,
                 EventId = eventId,
                 Observations = batch.Observations.Count,
-                HostConfig = new HostRemoteConfigDto { RoomOrZone = current.RoomOrZone, SchoolId = current.SchoolId },
+                // Only a host config an admin set is sent, so a room changed on the host itself stays.
+                HostConfig = _adminHostConfigs.GetValueOrDefault(host.HostId),
                 ActiveAlert = _alert,
                 ActiveMessageThreads = _threads.ToList(),
                 PendingDiagnosticRequest = _diagnosticRequest,
@@ -188,13 +188,14 @@ public sealed class SchoolState
 
     /// <summary>
     /// Marks the named message dismissed, or with no message id every undismissed full-screen admin
-    /// message of the thread.
+    /// message of the thread; the thread counts as read, as the host's own cache has it.
     /// </summary>
     public bool Dismiss(HostDismissMessageRequestDto request)
     {
         var now = Now();
         return UpdateThread(request.ThreadId, t => t with
         {
+            UnreadCount = 0,
             Messages = t.Messages
                 .Select(m =>
                 {
@@ -316,6 +317,7 @@ public sealed class SchoolState
                     SchoolId = string.IsNullOrWhiteSpace(request.SchoolId) ? host.SchoolId : request.SchoolId
                 };
                 _hostsByToken[host.Token] = updated;
+                _adminHostConfigs[host.HostId] = new HostRemoteConfigDto { RoomOrZone = updated.RoomOrZone, SchoolId = updated.SchoolId };
                 changed.Add(updated);
             }
             return changed;
