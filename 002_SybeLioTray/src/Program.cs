@@ -18,7 +18,8 @@ internal static class Program
             return;
 
         ApplicationConfiguration.Initialize();
-        Application.Run(new TrayApplicationContext());
+        using var context = new TrayApplicationContext();
+        Application.Run(context);
     }
 }
 

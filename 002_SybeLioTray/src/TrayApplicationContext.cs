@@ -710,6 +710,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         {
             CloseAllAlertForms();
             CloseAllFullscreenMessageForms();
+            _statusForm?.Dispose();
             if (_messageForm is not null && !_messageForm.IsDisposed)
             {
                 _messageForm.Dispose();
