@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 
 // The tray's pipe name is fixed and all trays share one UI thread, so the tests run one at a time.
@@ -75,6 +76,40 @@ internal sealed class TrayUiThread : IDisposable
         _ended.Set();
     }
 
+    /// <summary>True once the tray's message loop has ended, waiting up to timeoutMs for it.</summary>
+    public bool Ended(int timeoutMs) => _ended.Wait(timeoutMs);
+
+    /// <summary>A private field of the tray, read on the UI thread.</summary>
+    public T Field<T>(string name) => Invoke(() => (T)typeof(TrayApplicationContext)
+        .GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_context));
+
+    /// <summary>The tray's notification icon.</summary>
+    public NotifyIcon Icon => Field<NotifyIcon>("_notifyIcon");
+
+    /// <summary>
+    /// Clicks the tray menu item whose text starts with text from a timer on the message loop, so
+    /// a modal dialog the click opens runs there while the caller goes on. The event is set when
+    /// the click's handler returns; a caller that opened a modal dialog waits for it before the tray
+    /// is ended, since ending the tray inside a modal loop ends only that loop.
+    /// </summary>
+    public ManualResetEventSlim ClickMenu(string text)
+    {
+        var item = Icon.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text.StartsWith(text));
+        var clicked = new ManualResetEventSlim();
+        Invoke(() =>
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 1 };
+            timer.Tick += (_, _) =>
+            {
+                timer.Dispose();
+                item.PerformClick();
+                clicked.Set();
+            };
+            timer.Start();
+        });
+        return clicked;
+    }
+
     public T Invoke<T>(Func<T> func) => (T)_invoker!.Invoke(func);
 
     public void Invoke(Action action) => _invoker!.Invoke(action);
@@ -101,6 +136,9 @@ internal sealed class TrayUiThread : IDisposable
 
     public void Dispose()
     {
+        // A tray that ended on its own has disposed its forms, and its thread no longer pumps.
+        if (_ended.IsSet)
+            return;
         Invoke(() =>
         {
             foreach (var form in Application.OpenForms.Cast<Form>().Where(f => !f.InvokeRequired).ToArray())
