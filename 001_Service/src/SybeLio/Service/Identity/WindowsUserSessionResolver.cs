@@ -50,6 +50,13 @@ try
     }
 
     var username = QuerySessionString(sessionId, WtsUserName);
+    if (string.IsNullOrWhiteSpace(username))
+    {
+        // The console may sit at the sign-in screen while a user works in a remote session.
+        sessionId = FindFirstActiveSessionId();
+        username = sessionId == InvalidSessionId ? null : QuerySessionString(sessionId, WtsUserName);
+    }
+
     var domain = QuerySessionString(sessionId, WtsDomainName);
     if (string.IsNullOrWhiteSpace(username))
     {

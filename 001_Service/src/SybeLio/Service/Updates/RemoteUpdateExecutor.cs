@@ -234,7 +234,7 @@ public sealed class RemoteUpdateExecutor
             _logger.LogInformation("Spawning silent installer: {Exe} {Args}", startInfo.FileName, startInfo.Arguments);
             // Start does not wait and the exit code is never read; the outcome comes only from
             // marker reconciliation after restart.
-            var installer = Process.Start(startInfo);
+            using var installer = Process.Start(startInfo);
             if (installer is null)
             {
                 throw new InvalidOperationException("Windows refused to start the installer process.");

@@ -151,10 +151,17 @@ public sealed class BlePollingWorker : BackgroundService
     public void TriggerSyncNow()
     {
         // Release on a semaphore already at its maximum count of 1 throws SemaphoreFullException.
-        // It is only released when empty, because one pending wake-up is enough.
+        // It is only released when empty, because one pending wake-up is enough; a caller that
+        // loses the race to another release finds that wake-up already pending.
         if (_syncSignal.CurrentCount == 0)
         {
-            _syncSignal.Release();
+            try
+            {
+                _syncSignal.Release();
+            }
+            catch (SemaphoreFullException)
+            {
+            }
         }
     }
 
