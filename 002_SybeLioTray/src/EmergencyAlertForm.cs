@@ -411,14 +411,14 @@ internal sealed class EmergencyAlertForm : Form
                 g.FillPath(badgeFill, badgePath);
                 g.DrawPath(badgeBorder, badgePath);
                 using var badgeText = new SolidBrush(Color.White);
-                var badgeFmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                using var badgeFmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
                 g.DrawString(badge, badgeFont, badgeText, badgeRect, badgeFmt);
                 y = badgeRect.Bottom + 22f * scale;
             }
         }
 
         var innerW = (int)(rect.Width * 0.82f);
-        var centeredFmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Near, Trimming = StringTrimming.Word };
+        using var centeredFmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Near, Trimming = StringTrimming.Word };
 
         using (var titleFont = new Font("Segoe UI", 74f * scale, FontStyle.Bold, GraphicsUnit.Pixel))
         using (var titleColorBrush = new SolidBrush(Color.White))
@@ -498,7 +498,7 @@ internal sealed class EmergencyAlertForm : Form
                 g.FillPath(fill, path);
                 g.DrawPath(border, path);
                 using var textBrush = new SolidBrush(Color.White);
-                var fmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                using var fmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
                 g.DrawString(chips[i], chipFont, textBrush, chipRect, fmt);
                 chipX += chipW + chipGap;
             }
@@ -515,7 +515,7 @@ internal sealed class EmergencyAlertForm : Form
 
         using var font = new Font("Segoe UI", 16f * scale, FontStyle.Regular, GraphicsUnit.Pixel);
         using var fontBrush = new SolidBrush(Color.FromArgb(180, 203, 213, 225));
-        var left = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center };
+        using var left = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center };
         g.DrawString(_hostFooter, font, fontBrush, footerRect, left);
 
         // This prompt is shown only while a first press is waiting for its second.
@@ -541,7 +541,7 @@ internal sealed class EmergencyAlertForm : Form
         g.FillPath(escFillBrush, escPath);
         g.DrawPath(escBorderPen, escPath);
         using var escBrush = new SolidBrush(escColor);
-        var center = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+        using var center = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
         g.DrawString(escText, escFont, escBrush, escRect, center);
     }
 

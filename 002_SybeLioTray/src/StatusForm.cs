@@ -79,9 +79,9 @@ namespace SybeLio.Tray
                 CornerRadius = 13,
                 Location = new Point(180, Height - 76)
             };
-            // Success feedback is set only after the sync completes without throwing. The finally
-            // block restores and re-enables the button either way, so it cannot stay stuck on
-            // "Checking...".
+            // Success feedback is set only after the sync completes without throwing; a failure is
+            // caught here and not rethrown on the UI thread. The finally block restores and
+            // re-enables the button either way, so it cannot stay stuck on "Checking...".
             _checkBtn.Click += async (_, _) =>
             {
                 _checkBtn.Enabled = false;
@@ -93,6 +93,10 @@ namespace SybeLio.Tray
                     // Expiry is checked only when painting. The feedback therefore stays on screen
                     // until some later repaint happens after this deadline.
                     _feedbackUntil = DateTimeOffset.UtcNow.AddSeconds(4);
+                }
+                catch (Exception)
+                {
+                    // A failed check shows no feedback; the next refresh shows the service's state.
                 }
                 finally
                 {
@@ -402,14 +406,14 @@ namespace SybeLio.Tray
             using (var fontFooter = GlassTheme.FontRegular(8.3f))
             using (var brushFooter = new SolidBrush(DateTimeOffset.UtcNow < _feedbackUntil ? GlassTheme.StatusGreenText : GlassTheme.TextMuted))
             {
-                var sfFooter = new StringFormat { Alignment = StringAlignment.Center };
+                using var sfFooter = new StringFormat { Alignment = StringAlignment.Center };
                 g.DrawString(footerTime, fontFooter, brushFooter, new RectangleF(24, Height - 100, Width - 48, 18), sfFooter);
             }
 
             using (var brushCredit = new SolidBrush(GlassTheme.TextMuted))
             using (var fontCredit = GlassTheme.FontMedium(7.8f))
             {
-                var sfCredit = new StringFormat { Alignment = StringAlignment.Center };
+                using var sfCredit = new StringFormat { Alignment = StringAlignment.Center };
                 g.DrawString("Powered by BelbeVex", fontCredit, brushCredit, new RectangleF(24, Height - 24, Width - 48, 16), sfCredit);
             }
         }

@@ -53,7 +53,17 @@ internal sealed class TrayApplicationContext : ApplicationContext
         menu.Items.Add(new ToolStripMenuItem("Open SybeLio", null, (_, _) => ShowStatusForm()) { Font = GlassTheme.FontSemiBold(9.2f) });
         _messagesMenuItem = new ToolStripMenuItem("Classroom Messages", null, (_, _) => ShowMessagesForm(activate: true));
         menu.Items.Add(_messagesMenuItem);
-        menu.Items.Add(new ToolStripMenuItem("Check Status Now", null, async (_, _) => await SyncNowAsync()));
+        menu.Items.Add(new ToolStripMenuItem("Check Status Now", null, async (_, _) =>
+        {
+            try
+            {
+                await SyncNowAsync();
+            }
+            catch (Exception)
+            {
+                // As in the status window, a failed check is not rethrown on the UI thread.
+            }
+        }));
         menu.Items.Add(new ToolStripMenuItem("Settings...", null, (_, _) => ShowSetupDialog()));
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(new ToolStripMenuItem("Hide Tray Icon", null, (_, _) => ExitThread()));
@@ -180,7 +190,13 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
     private void ReconcileEmergencyAlert(AgentStatusSnapshot? snapshot)
     {
-        var alert = snapshot?.ActiveAlert;
+        // A tick without a snapshot says nothing of the alert, so the forms stay as they are.
+        if (snapshot is null)
+        {
+            return;
+        }
+
+        var alert = snapshot.ActiveAlert;
         // An alert vanishing from the snapshot while shown is reported as closed by the admin.
         if (alert is null || string.IsNullOrWhiteSpace(alert.AlertId))
         {

@@ -1,3 +1,4 @@
+using SybeLio.Core.Ipc;
 using SybeLio.Core.Models;
 
 namespace SybeLio.Tray.Tests.Tray;
@@ -54,6 +55,15 @@ public sealed class EmergencyAlertTests
         });
         forms = tray.WaitFor(OpenAlerts, "the reopened alert");
         tray.WaitUntil(() => Reported("displaying") == 2, "displaying again");
+
+        // Ticks that get no status from the service leave the alert on screen.
+        pipe.Answer = r => r.Command == "ingest_packets" ? new PipeResponse { Ok = false } : null;
+        ticks = pipe.Requests("ingest_packets").Length;
+        tray.WaitUntil(() => pipe.Requests("ingest_packets").Length >= ticks + 2, "two ticks without a status");
+        pipe.Answer = null;
+        tray.WaitUntil(() => pipe.Requests("ingest_packets").Length >= ticks + 3, "a tick with a status");
+        Assert.False(forms.Any(f => f.IsDisposed), "A tick without a status closed the alert.");
+        Assert.Equal(0, Reported("closed_by_admin"));
 
         pipe.Snapshot = withAlert with { ActiveAlert = null };
         tray.WaitUntil(() => forms.All(f => f.IsDisposed) && Reported("closed_by_admin") == 1, "the admin's close");
