@@ -18,7 +18,7 @@ internal static class PipeClient
     {
         try
         {
-            using var client = new NamedPipeClientStream(".", "SybeLio.BleAgent.Status.v1", PipeDirection.InOut, PipeOptions.Asynchronous);
+            using var client = new NamedPipeClientStream(".", StatusPipeProtocol.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
             await client.ConnectAsync(2000, ct);
             using var writer = new StreamWriter(client, System.Text.Encoding.UTF8, 1024, leaveOpen: true) { AutoFlush = true };
             using var reader = new StreamReader(client, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true, 1024, leaveOpen: true);
