@@ -427,11 +427,11 @@ internal sealed class TrayApplicationContext : ApplicationContext
             }
         }
 
-        var placeholder = BuildRoomCaption(snapshot);
+        var roomCaption = BuildRoomCaption(snapshot);
 
         if (_messageForm is not null && !_messageForm.IsDisposed)
         {
-            _messageForm.UpdateThreads(threads, placeholder, firstNewThreadId);
+            _messageForm.UpdateThreads(threads, roomCaption, firstNewThreadId);
         }
 
         // The chime and the inbox pop-up happen only when no full-screen alert or overlay is open.
