@@ -62,7 +62,7 @@ internal sealed class SetupDialog : Form
     private readonly TextBox _enrollmentKeyBox;
     private readonly CheckBox _includeNamesBox;
 
-    public SetupDialog(SybeLio.Core.Configuration.AgentConfig current)
+    public SetupDialog(AgentConfig current)
     {
         Text = "SybeLio — Settings";
         FormBorderStyle = FormBorderStyle.None;

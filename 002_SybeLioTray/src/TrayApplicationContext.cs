@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using SybeLio.Core.Ble;
 using SybeLio.Core.Configuration;
 using SybeLio.Core.Ipc;
 using SybeLio.Core.Models;
@@ -20,7 +21,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     private readonly Icon _amberIcon;
     private readonly Icon _redIcon;
     private readonly WinRtBleScanner _bleScanner;
-    private readonly ConcurrentQueue<SybeLio.Core.Ble.BlePacket> _packetBuffer = new();
+    private readonly ConcurrentQueue<BlePacket> _packetBuffer = new();
     private readonly ToolStripMenuItem _messagesMenuItem;
     private StatusForm? _statusForm;
     private readonly List<EmergencyAlertForm> _alertForms = new();
@@ -92,7 +93,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _ = RefreshAndRelayAsync();
     }
 
-    private void OnBlePacketCaptured(SybeLio.Core.Ble.BlePacket packet)
+    private void OnBlePacketCaptured(BlePacket packet)
     {
         // While 2000 packets are waiting, newly captured packets are dropped, not older ones.
         if (_packetBuffer.Count < 2000)
@@ -123,7 +124,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
             // At most 500 packets go out per tick. A full buffer of 2000 drains in four ticks,
             // about 8 s at the 2000 ms interval.
-            var batch = new List<SybeLio.Core.Ble.BlePacket>();
+            var batch = new List<BlePacket>();
             while (batch.Count < 500 && _packetBuffer.TryDequeue(out var packet))
             {
                 batch.Add(packet);

@@ -35,7 +35,7 @@ public sealed class BleAdvertisementFingerprinter
         var manufacturerId = -1;
         int? appearance = null;
         int? flags = null;
-        int? txPower = (int?)packet.TransmitPowerLevelDbm;
+        int? txPower = packet.TransmitPowerLevelDbm;
         // An empty name counts as absent. A packet-level name also blocks a later shortened-name
         // (0x08) section.
         var localName = string.IsNullOrEmpty(packet.LocalName) ? null : packet.LocalName;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
+using SybeLio.Core.Models;
 
 namespace SybeLio.Core.Storage;
 
@@ -64,7 +65,7 @@ public sealed class LocalBatchQueue : IDisposable
         }
     }
 
-    public void Enqueue(SybeLio.Core.Models.WindowsIngestBatchDto batch)
+    public void Enqueue(WindowsIngestBatchDto batch)
     {
         // The same host, boot and sequence give the same key, so the UNIQUE column plus INSERT OR
         // IGNORE makes a repeated enqueue a no-op that keeps the first payload.

@@ -694,12 +694,12 @@ public sealed class WinRtBleScanner : IDisposable
             }
 
             var at = args.AdvertisementType;
-            bool isScanResponse = at == Windows.Devices.Bluetooth.Advertisement.BluetoothLEAdvertisementType.ScanResponse;
-            bool isConnectable = at == Windows.Devices.Bluetooth.Advertisement.BluetoothLEAdvertisementType.ConnectableUndirected
-                              || at == Windows.Devices.Bluetooth.Advertisement.BluetoothLEAdvertisementType.ConnectableDirected;
-            bool isScannable = at == Windows.Devices.Bluetooth.Advertisement.BluetoothLEAdvertisementType.ConnectableUndirected
-                            || at == Windows.Devices.Bluetooth.Advertisement.BluetoothLEAdvertisementType.ScannableUndirected;
-            bool isLegacy = at != Windows.Devices.Bluetooth.Advertisement.BluetoothLEAdvertisementType.Extended;
+            bool isScanResponse = at == BluetoothLEAdvertisementType.ScanResponse;
+            bool isConnectable = at == BluetoothLEAdvertisementType.ConnectableUndirected
+                              || at == BluetoothLEAdvertisementType.ConnectableDirected;
+            bool isScannable = at == BluetoothLEAdvertisementType.ConnectableUndirected
+                            || at == BluetoothLEAdvertisementType.ScannableUndirected;
+            bool isLegacy = at != BluetoothLEAdvertisementType.Extended;
 
             string addrType = args.BluetoothAddressType switch
             {

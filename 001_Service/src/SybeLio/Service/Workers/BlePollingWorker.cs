@@ -983,7 +983,7 @@ public sealed class BlePollingWorker : BackgroundService
 
             switch (result.Outcome)
             {
-                case Core.Network.UploadOutcome.Succeeded:
+                case UploadOutcome.Succeeded:
                     _queue.MarkDelivered(record.Id);
                     _lastUploadAt = DateTimeOffset.UtcNow;
                     _lastError = null;
@@ -1006,7 +1006,7 @@ public sealed class BlePollingWorker : BackgroundService
                     }
                     break;
 
-                case Core.Network.UploadOutcome.PermanentFailure:
+                case UploadOutcome.PermanentFailure:
                     _logger.LogWarning("Dropping permanently rejected batch {EventId} ({Status}): {Body}",
                         record.EventId, result.StatusCode, result.Message);
                     // Marked delivered so a rejected batch leaves the queue and is never sent
@@ -1017,12 +1017,12 @@ public sealed class BlePollingWorker : BackgroundService
 
                 // Both of these outcomes stop the pump. The remaining records wait for the next
                 // cycle instead of failing one after another.
-                case Core.Network.UploadOutcome.Unauthorized:
+                case UploadOutcome.Unauthorized:
                     _queue.MarkFailed(record.Id, "401 Unauthorized");
                     _lastError = "Host token unauthorized or disabled by administrator.";
                     return;
 
-                case Core.Network.UploadOutcome.RetryableFailure:
+                case UploadOutcome.RetryableFailure:
                     _queue.MarkFailed(record.Id, result.Message ?? "Network error");
                     _lastError = "Offline/retryable upload error: " + result.Message;
                     return;
