@@ -693,13 +693,13 @@ public sealed class WinRtBleScanner : IDisposable
                 sections.Add(new BleDataSection(section.DataType, bytes));
             }
 
-            var at = args.AdvertisementType;
-            bool isScanResponse = at == BluetoothLEAdvertisementType.ScanResponse;
-            bool isConnectable = at == BluetoothLEAdvertisementType.ConnectableUndirected
-                              || at == BluetoothLEAdvertisementType.ConnectableDirected;
-            bool isScannable = at == BluetoothLEAdvertisementType.ConnectableUndirected
-                            || at == BluetoothLEAdvertisementType.ScannableUndirected;
-            bool isLegacy = at != BluetoothLEAdvertisementType.Extended;
+            var advertisementType = args.AdvertisementType;
+            bool isScanResponse = advertisementType == BluetoothLEAdvertisementType.ScanResponse;
+            bool isConnectable = advertisementType == BluetoothLEAdvertisementType.ConnectableUndirected
+                              || advertisementType == BluetoothLEAdvertisementType.ConnectableDirected;
+            bool isScannable = advertisementType == BluetoothLEAdvertisementType.ConnectableUndirected
+                            || advertisementType == BluetoothLEAdvertisementType.ScannableUndirected;
+            bool isLegacy = advertisementType != BluetoothLEAdvertisementType.Extended;
 
             string addrType = args.BluetoothAddressType switch
             {
@@ -722,7 +722,7 @@ public sealed class WinRtBleScanner : IDisposable
                 AddressType = addrType,
                 ReceivedAt = args.Timestamp.ToUniversalTime(),
                 Rssi = args.RawSignalStrengthInDBm,
-                AdvertisingType = (byte)at,
+                AdvertisingType = (byte)advertisementType,
                 IsConnectable = isConnectable,
                 IsScannable = isScannable,
                 IsLegacy = isLegacy,

@@ -118,9 +118,9 @@ public sealed class BlePollingWorker : BackgroundService
         // The tray counts as connected if it relayed anything, even an empty heartbeat, within the
         // last 45 seconds.
         var trayFresh = DateTimeOffset.UtcNow - _lastRelayAt < TimeSpan.FromSeconds(45);
-        var s0 = _bleScanner.DiagnosticSummary;
-        var s1 = trayFresh ? (_relayDiagnostics ?? $"relayPkts={Interlocked.Read(ref _relayPacketsTotal)}") : "tray=disconnected";
-        return $"S0[{s0}] | S1[{s1}]";
+        var session0Summary = _bleScanner.DiagnosticSummary;
+        var session1Summary = trayFresh ? (_relayDiagnostics ?? $"relayPkts={Interlocked.Read(ref _relayPacketsTotal)}") : "tray=disconnected";
+        return $"S0[{session0Summary}] | S1[{session1Summary}]";
     }
 
     private string BuildCompactOsVersion()
